@@ -44,9 +44,9 @@ public class TesterTrustTests {
     }
     [Fact]
     public void Pin() {
-        string[] certificate = Certificate("valid"), other = Certificate("valid"), pfx = Certificate("valid", true);
+        string[] certificate = Certificate("valid"), pfx = Certificate("valid", true);
         Assert.Equal(1, TesterTrust.Main(new[] { "Check", certificate[0], certificate[1].Substring(1) }));
-        Assert.Equal(1, TesterTrust.Main(new[] { "Check", certificate[0], other[1] }));
+        Assert.Equal(1, TesterTrust.Main(new[] { "Check", certificate[0], pfx[1] }));
         Assert.Equal(1, TesterTrust.Main(new[] { "Check", pfx[0], pfx[1] }));
     }
     [Theory]
